@@ -1,4 +1,4 @@
-using Anark.Core.Framework.Utility.Math;
+using Selmevex.Core.Framework.Utility.Math;
 
 namespace SceneGraphRenderer
 {
