@@ -1330,12 +1330,11 @@ namespace SceneGraphRenderer
             this.AddJsonField(obj, "pickOrigin", ToDoubleList(pickOrigin));
             this.AddJsonField(obj, "maxDistance", maxDistance);
 
-            var list = this.ToIntList(browser.JavascriptQuery("pickObjects", obj));
+            var list = this.ToDoubleList(browser.JavascriptQuery("pickObjects", obj));
 
             entityIdToDistance.Clear();
-            // The pairs are id then distance, read through the int conversion, so distances arrive
-            // truncated to whole numbers. A duplicate id throws on Add, and a trailing odd element
-            // is ignored.
+            // The pairs are id then distance. A duplicate id throws on Add, and a trailing odd
+            // element is ignored.
             for (var i = 0; i < list.Count / 2; i++)
             {
                 var entityId = Convert.ToInt32(list[i * 2]);
