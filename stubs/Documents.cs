@@ -1,7 +1,6 @@
 // Stand-in for the CAD host's framework: the document model that the render target reads,
 // as interfaces with one plain class each that a caller fills.
 using System.Collections.Generic;
-using System.Linq;
 using Selmevex.Core.Framework.Hud;
 using Selmevex.Core.Framework.Utility.Math;
 

@@ -134,7 +134,7 @@ namespace Selmevex.Core.Framework.Utility.Math
 
         private static int ToByte(float channel)
         {
-            return (int)System.Math.Round(System.Math.Max(0f, System.Math.Min(1f, channel)) * 255);
+            return (int)System.Math.Round(channel * 255);
         }
     }
 

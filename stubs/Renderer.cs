@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.Drawing;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Primitives;
 using Selmevex.Core.Framework.Toolkits;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;

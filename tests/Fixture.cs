@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SceneGraphRenderer;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
