@@ -33,8 +33,9 @@ namespace SceneGraphRenderer
 
 		public override int GetHashCode()
 		{
-			// doubleSided is left out, so materials differing only in that setting share a hash.
-			return color.R.GetHashCode() ^ color.G.GetHashCode() ^ color.B.GetHashCode() ^ color.A.GetHashCode();
+			// The colour is left out, as Equals matches colours within a tolerance and equal
+			// materials must share a hash.
+			return doubleSided.GetHashCode();
 		}
 
 	}

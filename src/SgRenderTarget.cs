@@ -1885,13 +1885,11 @@ namespace SceneGraphRenderer
             // decoded as base64.
             var base64Data = Regex.Match(result, "data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value;
 
-            // Bitmap keeps reading from its source stream, so the image returned after this stream
-            // is disposed may fail on later use.
-            using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(base64Data)))
-            {
-                var image = new Bitmap(stream);
-                return image;
-            }
+            // Bitmap keeps reading from its source stream, so the stream is left open for the
+            // image's lifetime.
+            MemoryStream stream = new MemoryStream(Convert.FromBase64String(base64Data));
+            var image = new Bitmap(stream);
+            return image;
         }
 
         public void SetToCurrentPrimaryPlane(IAnnotation3d annotation3D)

@@ -152,6 +152,7 @@ namespace SceneGraphRenderer.Tests
             Assert.Equal(material, new Material(new Color4f(0.5009, 0.2, 0.1, 1), false));
             Assert.NotEqual(material, new Material(new Color4f(0.502, 0.2, 0.1, 1), false));
             Assert.NotEqual(material, new Material(new Color4f(0.5, 0.2, 0.1, 1), true));
+            Assert.Single(new HashSet<Material>() { material, new Material(new Color4f(0.5009, 0.2, 0.1, 1), false) });
         }
     }
 }
