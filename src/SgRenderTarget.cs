@@ -78,17 +78,17 @@ namespace SceneGraphRenderer
                 return nodeType;
             }
 
-            var typeFromDbSearch = (SGNodeType)browser.JavascriptQuery("getNodeType", nodeId);
+            var queriedType = (SGNodeType)browser.JavascriptQuery("getNodeType", nodeId);
 
-            if (typeFromDbSearch != SGNodeType.Unknown)
+            if (queriedType != SGNodeType.Unknown)
             {
-                nodeTypes.Add(nodeId, typeFromDbSearch);
+                nodeTypes.Add(nodeId, queriedType);
             }
 
-            return typeFromDbSearch;
+            return queriedType;
         }
 
-        private bool defaultSelectionColorColorInit = true;
+        private bool defaultSelectionColorInit = true;
         private bool defaultAssociationColorInit = true;
         private bool defaultQueryColorInit = true;
         private bool defaultCrossSectionCapColorInit = true;
@@ -98,7 +98,7 @@ namespace SceneGraphRenderer
         private bool defaultCompassAxisLabelTriangleDataYInit = true;
         private bool defaultCompassAxisLabelTriangleDataZInit = true;
 
-        private Color defaultSelectionColorColor;
+        private Color defaultSelectionColor;
         private Color defaultAssociationColor;
         private Color defaultQueryColor;
         private Color defaultCrossSectionCapColor;
@@ -192,7 +192,7 @@ namespace SceneGraphRenderer
         /// </summary>
         public void InitBrowser()
         {
-            this.SetSelectionColor(defaultSelectionColorColor);
+            this.SetSelectionColor(defaultSelectionColor);
             this.SetAssociationColor(defaultAssociationColor);
             this.SetQueryColor(defaultQueryColor);
             this.SetCrossSectionCapColor(defaultCrossSectionCapColor);
@@ -2040,9 +2040,9 @@ namespace SceneGraphRenderer
                 (int)showMode,
                 suppressAssemblyHighlight
             );
-            var g = new Dictionary<int, EHideFlag>();
-            this.SetObjectVisibilityFlags(g);
-            return g;
+            var visibilityFlags = new Dictionary<int, EHideFlag>();
+            this.SetObjectVisibilityFlags(visibilityFlags);
+            return visibilityFlags;
         }
 
         public Dictionary<int, EHideFlag> SetObjectVisibility(List<int> entityIds, EHideShowMode visibilityMode, bool suppressAssemblyHighlight)
@@ -2052,9 +2052,9 @@ namespace SceneGraphRenderer
                 (int)visibilityMode,
                 suppressAssemblyHighlight
             );
-            var g = new Dictionary<int, EHideFlag>();
-            this.SetObjectVisibilityFlags(g);
-            return g;
+            var visibilityFlags = new Dictionary<int, EHideFlag>();
+            this.SetObjectVisibilityFlags(visibilityFlags);
+            return visibilityFlags;
         }
 
         public void SetForceRenderDetails(bool forceRenderDetails)
@@ -2225,11 +2225,11 @@ namespace SceneGraphRenderer
 
         public void SetSelectionColor(Color color)
         {
-            if (this.defaultSelectionColorColorInit)
+            if (this.defaultSelectionColorInit)
             {
                 // Save default
-                this.defaultSelectionColorColor = color;
-                this.defaultSelectionColorColorInit = false;
+                this.defaultSelectionColor = color;
+                this.defaultSelectionColorInit = false;
             }
 
             if (this.BrowserIsReady())
