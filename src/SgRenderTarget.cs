@@ -338,8 +338,7 @@ namespace SceneGraphRenderer
         public void RebuildMultipleGdt(List<Tuple<ICadGdtOccurrence, Annotation3dEditData>> gdts)
         {
             var jsArgs = gdts.Select(item => this.sceneWriter.WriteRebuildGdt(item.Item1, item.Item2)).ToArray();
-            object[] jsObjArray = jsArgs;
-            browser.Javascript("rebuildMultipleGdt", jsObjArray);
+            browser.Javascript("rebuildMultipleGdt", jsArgs);
         }
 
         public void RebuildSupplementalGeometry(ICadSupplementalGeometryOccurrence sgOccurrence)
@@ -532,11 +531,9 @@ namespace SceneGraphRenderer
                 this.WriteRebuildColorDataForMesh(writer, partOccurrence);
             }
             else {
-                var index = 0;
                 foreach (var body in partOccurrence.ReferencedPart.Bodies)
                 {
                     this.WriteRebuildColorDataForMesh(writer, partOccurrence);
-                    index++;
                 }
             }
 
@@ -568,11 +565,9 @@ namespace SceneGraphRenderer
                 this.WriteRefreshColorDataForMesh(writer, partOccurrence);
             }
             else {
-                var index = 0;
                 foreach (var body in partOccurrence.ReferencedPart.Bodies)
                 {
                     this.WriteRefreshColorDataForMesh(writer, partOccurrence);
-                    index++;
                 }
             }
 
@@ -1578,7 +1573,7 @@ namespace SceneGraphRenderer
 
         public int HighlightObject(int inObjectId, EHighlightMode inHighlightMode, EHighlightStyle inHighlightStyle, ICadProduct product)
         {
-            var list = new List<int>() { {inObjectId } };
+            var list = new List<int>() { inObjectId };
             return HighlightMultipleObjects(list, inHighlightMode, inHighlightStyle, product);
         }
 
@@ -1761,7 +1756,7 @@ namespace SceneGraphRenderer
             // enumerates it.
             browser.Javascript("setPlacements", entityIds, matrices.Select(matrix => {
                 matrix.MakeRigidTransform();
-                return this.ToDoubleList(matrix.ToDoubles()).ToList();
+                return this.ToDoubleList(matrix.ToDoubles());
             }));
             this.FirePlacementDirty();
         }
@@ -1896,12 +1891,11 @@ namespace SceneGraphRenderer
         {
             Vector3d camViewDir = this.GetCameraViewDirection();
             Vector3d camUpVector = this.GetCameraUpVector();
-            Vector3d tmp = camViewDir.Negative();
-            Vector3d tmp2 = camUpVector;
-            Vector3d crossProd = tmp2.Cross(tmp);
+            Vector3d reversedViewDir = camViewDir.Negative();
+            Vector3d crossProd = camUpVector.Cross(reversedViewDir);
 
-            tmp.NormalizeInPlace();
-            tmp2.NormalizeInPlace();
+            reversedViewDir.NormalizeInPlace();
+            camUpVector.NormalizeInPlace();
             crossProd.NormalizeInPlace();
 
             Vector3d[] coordAxes = new Vector3d[6];
@@ -1915,7 +1909,7 @@ namespace SceneGraphRenderer
             float[] resultAnglesInDegrees = new float[6];
             for (int i = 0; i < 6; i++)
             {
-                resultAnglesInDegrees[i] = Vector3d.AngleInDegrees(tmp, coordAxes[i]);
+                resultAnglesInDegrees[i] = Vector3d.AngleInDegrees(reversedViewDir, coordAxes[i]);
             }
             int primaryAxisIndex = 0;
             float smallestAngle = resultAnglesInDegrees[0];
@@ -1930,7 +1924,7 @@ namespace SceneGraphRenderer
 
             for (int i = 0; i < 6; i++)
             {
-                resultAnglesInDegrees[i] = Vector3d.AngleInDegrees(tmp2, coordAxes[i]);
+                resultAnglesInDegrees[i] = Vector3d.AngleInDegrees(camUpVector, coordAxes[i]);
             }
 
             // The up axis is chosen only among the four axes perpendicular to the primary one.
@@ -2012,18 +2006,17 @@ namespace SceneGraphRenderer
             Vector3d camUpVector = this.GetCameraUpVector();
             // The plane normal faces the camera, being the reverse of the view direction, and the
             // camera's up vector becomes the plane's up direction.
-            Vector3d tmp = camViewDir.Negative();
-            Vector3d tmp2 = camUpVector;
+            Vector3d planeNormal = camViewDir.Negative();
 
-            tmp.NormalizeInPlace();
-            tmp2.NormalizeInPlace();
+            planeNormal.NormalizeInPlace();
+            camUpVector.NormalizeInPlace();
 
-            annotation3D.AnnotationPlaneNormal.X = (double)tmp.X;
-            annotation3D.AnnotationPlaneNormal.Y = (double)tmp.Y;
-            annotation3D.AnnotationPlaneNormal.Z = (double)tmp.Z;
-            annotation3D.AnnotationPlaneUpDirection.X = (double)tmp2.X;
-            annotation3D.AnnotationPlaneUpDirection.Y = (double)tmp2.Y;
-            annotation3D.AnnotationPlaneUpDirection.Z = (double)tmp2.Z;
+            annotation3D.AnnotationPlaneNormal.X = (double)planeNormal.X;
+            annotation3D.AnnotationPlaneNormal.Y = (double)planeNormal.Y;
+            annotation3D.AnnotationPlaneNormal.Z = (double)planeNormal.Z;
+            annotation3D.AnnotationPlaneUpDirection.X = (double)camUpVector.X;
+            annotation3D.AnnotationPlaneUpDirection.Y = (double)camUpVector.Y;
+            annotation3D.AnnotationPlaneUpDirection.Z = (double)camUpVector.Z;
         }
 
         public Dictionary<int, EHideFlag> HideThenShowObjects(List<int> idsToHide, List<int> idsToShow, bool suppressAssemblyHighlight, EHideShowMode showMode)
