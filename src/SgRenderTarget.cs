@@ -1992,12 +1992,12 @@ namespace SceneGraphRenderer
                 }
             }
 
-            annotation3D.AnnotationPlaneNormal.X = (double)coordAxes[primaryAxisIndex].X;
-            annotation3D.AnnotationPlaneNormal.Y = (double)coordAxes[primaryAxisIndex].Y;
-            annotation3D.AnnotationPlaneNormal.Z = (double)coordAxes[primaryAxisIndex].Z;
-            annotation3D.AnnotationPlaneUpDirection.X = (double)coordAxes[orientationAxisIndex].X;
-            annotation3D.AnnotationPlaneUpDirection.Y = (double)coordAxes[orientationAxisIndex].Y;
-            annotation3D.AnnotationPlaneUpDirection.Z = (double)coordAxes[orientationAxisIndex].Z;
+            annotation3D.AnnotationPlaneNormal.X = coordAxes[primaryAxisIndex].X;
+            annotation3D.AnnotationPlaneNormal.Y = coordAxes[primaryAxisIndex].Y;
+            annotation3D.AnnotationPlaneNormal.Z = coordAxes[primaryAxisIndex].Z;
+            annotation3D.AnnotationPlaneUpDirection.X = coordAxes[orientationAxisIndex].X;
+            annotation3D.AnnotationPlaneUpDirection.Y = coordAxes[orientationAxisIndex].Y;
+            annotation3D.AnnotationPlaneUpDirection.Z = coordAxes[orientationAxisIndex].Z;
         }
 
         public void SetToCurrentCameraPlane(IAnnotation3d annotation3D)
@@ -2011,12 +2011,12 @@ namespace SceneGraphRenderer
             planeNormal.NormalizeInPlace();
             camUpVector.NormalizeInPlace();
 
-            annotation3D.AnnotationPlaneNormal.X = (double)planeNormal.X;
-            annotation3D.AnnotationPlaneNormal.Y = (double)planeNormal.Y;
-            annotation3D.AnnotationPlaneNormal.Z = (double)planeNormal.Z;
-            annotation3D.AnnotationPlaneUpDirection.X = (double)camUpVector.X;
-            annotation3D.AnnotationPlaneUpDirection.Y = (double)camUpVector.Y;
-            annotation3D.AnnotationPlaneUpDirection.Z = (double)camUpVector.Z;
+            annotation3D.AnnotationPlaneNormal.X = planeNormal.X;
+            annotation3D.AnnotationPlaneNormal.Y = planeNormal.Y;
+            annotation3D.AnnotationPlaneNormal.Z = planeNormal.Z;
+            annotation3D.AnnotationPlaneUpDirection.X = camUpVector.X;
+            annotation3D.AnnotationPlaneUpDirection.Y = camUpVector.Y;
+            annotation3D.AnnotationPlaneUpDirection.Z = camUpVector.Z;
         }
 
         public Dictionary<int, EHideFlag> HideThenShowObjects(List<int> idsToHide, List<int> idsToShow, bool suppressAssemblyHighlight, EHideShowMode showMode)
